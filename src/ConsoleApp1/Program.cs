@@ -268,13 +268,12 @@ namespace ConsoleApp1
 							//run onnx neural network on patch:
 							if (!parxml.INCX)
 							{
-								// Both calls pass the input name "img"; the ONNXlayeronename
-								// setting is read into pOneNAME but not used.
-								Inference(session, "img", pw, ph, _inpatch, ref _outpatch);
+								// Both calls pass the input name from the ONNXlayeronename setting.
+								Inference(session, pOneNAME, pw, ph, _inpatch, ref _outpatch);
 							}
 							else
                             {
-								InferenceCX(session, "img", pw, ph, _inpatch, ref _outpatch, parxml.OUTCX);
+								InferenceCX(session, pOneNAME, pw, ph, _inpatch, ref _outpatch, parxml.OUTCX);
                             }
 
 							if (parxml.NormPatch)
@@ -447,10 +446,12 @@ namespace ConsoleApp1
                 }
 
 				// When patch mode is not "Stratified", _imPREV is copied out unchanged, as zeros
-				// for the first slice and the previous slice's result after that.
-				for (lx = 0; lx < sixCX; lx++)
+				// for the first slice and the previous slice's result after that. Real output has
+				// one plane per slice, complex output two.
+				int sixOUT = parxml.OUTCX ? sixCX : six;
+				for (lx = 0; lx < sixOUT; lx++)
 				{
-					_imOUT[lx + li] = _imPREV[lx];
+					_imOUT[lx + lz * sixOUT] = _imPREV[lx];
 				}
 			}
 

@@ -113,6 +113,25 @@ namespace ConsoleApp1.Tests
 			}
 		}
 
+		[Fact]
+		public void ComplexInputWithRealOutputKeepsEverySlice()
+		{
+			int six = 64 * 64;
+			float[] x = Samples(six * 2 * 3, 3);
+			fda.SaveF3CX(x, 64, 64, 3, Path.Combine(Dir, "in.fda"));
+
+			Run("ONNXmodel", "sumchannels.onnx", "ONNXlayeronename", "cplx", "INCX", "true", "OUTCX", "false");
+
+			float[] y = LoadOut(302, 64, 64, 3);
+			for (int k = 0; k < 3; k++)
+			{
+				for (int i = 0; i < six; i++)
+				{
+					Assert.Equal(x[k * 2 * six + i] + x[k * 2 * six + six + i], y[k * six + i], 1e-5);
+				}
+			}
+		}
+
 		[Theory]
 		[InlineData("false")]
 		[InlineData("true")]
