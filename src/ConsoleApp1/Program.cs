@@ -42,8 +42,14 @@ namespace ConsoleApp1
 			int sixCX = six;
 			if (parxml.INCX)
 			{
-				sixyCX *= 2;
 				sixCX *= 2;
+			}
+			// The output holds two planes per slice when it is complex, whatever the input.
+			int sixOUT = six;
+			if (parxml.OUTCX)
+			{
+				sixyCX *= 2;
+				sixOUT *= 2;
 			}
 
 			float[] _imOUT = new float[sixyCX];
@@ -51,8 +57,8 @@ namespace ConsoleApp1
             {
 				_imOUT[lx] = 0;
             }
-			float[] _imPREV = new float[sixCX];
-			for (lx = 0; lx < sixCX; lx++)
+			float[] _imPREV = new float[sixOUT];
+			for (lx = 0; lx < sixOUT; lx++)
 			{
 				_imPREV[lx] = 0;
 			}
@@ -90,7 +96,9 @@ namespace ConsoleApp1
 				{
 					so.ExecutionMode = ExecutionMode.ORT_PARALLEL;
 					so.AppendExecutionProvider_CUDA(0);
+					InferenceSession cpuSession = session;
 					session = new InferenceSession(modelFilePath, SessionOptions.MakeSessionOptionWithCudaProvider(deviceId));
+					cpuSession.Dispose();
 				}
 				catch (Exception)
 				{
@@ -353,14 +361,14 @@ namespace ConsoleApp1
 									}
 									else
                                     {
-										float[] dt2 = new float[sixCX];
+										float[] dt2 = new float[sixOUT];
 										for (bcx = 0; bcx < six; bcx++)
 										{
 											dt2[bcx] = (float)(_imPREV[bcx]);
 											if (_weight[bcx] > 0)
 												dt2[bcx] = dt2[bcx] / _weight[bcx];
 										}
-										for (bcx = six; bcx < sixCX; bcx++)
+										for (bcx = six; bcx < sixOUT; bcx++)
 										{
 											dt2[bcx] = (float)(_imPREV[bcx]);
 											if (_weight[bcx - six] > 0)
@@ -380,6 +388,10 @@ namespace ConsoleApp1
 								// In the fast path the single patch output becomes the slice
 								// directly, which needs pSixyOutput to be at least six.
 								_imPREV[bcx] = _outpatch[bcx];
+								if (parxml.OUTCX)
+								{
+									_imPREV[six + bcx] = _outpatch[pSixy + bcx];
+								}
 							}
 						}
 
@@ -399,7 +411,7 @@ namespace ConsoleApp1
 						}
 						if (parxml.OUTCX)
                         {
-							for (bcx = six; bcx < sixCX; bcx++)
+							for (bcx = six; bcx < sixOUT; bcx++)
 							{
 								if (_weight[bcx-six] != 0)
 								{
@@ -427,7 +439,7 @@ namespace ConsoleApp1
 					if (!parxml.OUTCX)
 					{
 						Console.WriteLine("Plane" + lz.ToString() + " of " + tz.ToString() + " output data finalization.");
-						for (lx = 0; lx < sixCX; lx++)
+						for (lx = 0; lx < sixOUT; lx++)
                         {
 							_imPREV[lx] = _imPREV[lx] * 255;
 						}
@@ -438,7 +450,7 @@ namespace ConsoleApp1
 						// with a factor of 2, values 0..1 map to -1..1.
 						float fact = (float)parxml.FactorDyn;
 						float addm = (float)fact/2;
-						for (lx = 0; lx < sixCX; lx++)
+						for (lx = 0; lx < sixOUT; lx++)
 						{
 							_imPREV[lx] = _imPREV[lx] * fact-addm;
 						}
@@ -448,7 +460,6 @@ namespace ConsoleApp1
 				// When patch mode is not "Stratified", _imPREV is copied out unchanged, as zeros
 				// for the first slice and the previous slice's result after that. Real output has
 				// one plane per slice, complex output two.
-				int sixOUT = parxml.OUTCX ? sixCX : six;
 				for (lx = 0; lx < sixOUT; lx++)
 				{
 					_imOUT[lx + lz * sixOUT] = _imPREV[lx];
@@ -486,7 +497,11 @@ namespace ConsoleApp1
 				}
 			}
 			List<Microsoft.ML.OnnxRuntime.NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
-			var _output = session.Run(modelInputs).First().AsEnumerable<float>().ToArray();
+			float[] _output;
+			using (var _results = session.Run(modelInputs))
+			{
+				_output = _results.First().AsEnumerable<float>().ToArray();
+			}
 			for (lz = 0; lz < six; lz++)
 			{
 				OUT[lz] = _output[lz];
@@ -516,7 +531,11 @@ namespace ConsoleApp1
 				}
 			}
 			List<Microsoft.ML.OnnxRuntime.NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
-			var _output = session.Run(modelInputs).First().AsEnumerable<float>().ToArray();
+			float[] _output;
+			using (var _results = session.Run(modelInputs))
+			{
+				_output = _results.First().AsEnumerable<float>().ToArray();
+			}
 			lx = 0;
             if (OUTCX)
             {

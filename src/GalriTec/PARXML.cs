@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -50,11 +51,12 @@ namespace GalriTec
         {
             string AppName;
             // The settings file sits beside the executable and is named after it with "PAR.xml"
-            // appended; the path is split on backslashes only.
+            // appended; the path is split on backslashes only, and a bare name finds it in the
+            // current folder.
             AppName = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
             fn = Environment.GetCommandLineArgs()[0];
-            fn = fn.Substring(0, fn.LastIndexOf('\\'));
-            fn = fn + "\\" + AppName + "PAR.xml";
+            fn = fn.Substring(0, fn.LastIndexOf('\\') + 1);
+            fn = fn + AppName + "PAR.xml";
             return true;
         }
 
@@ -108,7 +110,8 @@ namespace GalriTec
                 {
                     isupdate = false;
                     // If the FileStream constructor throws, fs can be null here.
-                    fs.Close();
+                    if (fs != null)
+                        fs.Close();
                 }
             }
             else
@@ -150,7 +153,8 @@ namespace GalriTec
         private double GetDoubleFromTagAttribute(XmlDocument doc, string TagName, string AttributeName = "Value")
         {
             double ret = 0;
-            double.TryParse(GetStrFromTagAttribute(doc, TagName, AttributeName), out ret);
+            // Numbers are written with a dot whatever the machine's culture.
+            double.TryParse(GetStrFromTagAttribute(doc, TagName, AttributeName), NumberStyles.Float, CultureInfo.InvariantCulture, out ret);
             return ret;
         }
 

@@ -11,189 +11,189 @@ namespace ZenriNex
 	{
 		public bool LoadFDA(string fn, ref float[] _IM, ref int WDaTa, ref int HDaTa)
 		{
-			BinaryReader sr = new BinaryReader(File.Open(fn, FileMode.Open));
-
-			int[] hdr = new int[3];
-			for (int i = 0; i < 3; i++)
+			using (BinaryReader sr = new BinaryReader(File.Open(fn, FileMode.Open)))
 			{
-				hdr[i] = sr.ReadInt32();
-			}
-			WDaTa = hdr[1];
-			HDaTa = hdr[2];
-			int sixy = WDaTa * HDaTa;
-			// Unknown codes are rejected after the header is read; the reader is never closed on
-			// any path.
-			if ((hdr[0] != 200) && (hdr[0] != 201) && (hdr[0] != 202) && (hdr[0] != 203) && (hdr[0] != 204) && (hdr[0] != 210))
-			{
-				return false;
-			}
-			if (hdr[0] != 204)
-			{
-				_IM = new float[sixy];
-			}
-			else
-			{
-				// Code 204 stores complex data as two planes of doubles, so the buffer is twice
-				// the pixel count.
-				_IM = new float[2 * sixy];
-			}
-			float fact = 255;
-			
-			// Byte and Int32 samples are divided by 255; float and double samples are kept as
-			// stored.
-			if (hdr[0] == 200)
-			{
-				for (int i = 0; i < sixy; i++)
+				int[] hdr = new int[3];
+				for (int i = 0; i < 3; i++)
 				{
-					_IM[i] = ((float)sr.ReadByte()) / fact;
+					hdr[i] = sr.ReadInt32();
 				}
+				WDaTa = hdr[1];
+				HDaTa = hdr[2];
+				int sixy = WDaTa * HDaTa;
+				// Unknown codes are rejected after the header is read.
+				if ((hdr[0] != 200) && (hdr[0] != 201) && (hdr[0] != 202) && (hdr[0] != 203) && (hdr[0] != 204) && (hdr[0] != 210))
+				{
+					return false;
+				}
+				if (hdr[0] != 204)
+				{
+					_IM = new float[sixy];
+				}
+				else
+				{
+					// Code 204 stores complex data as two planes of doubles, so the buffer is twice
+					// the pixel count.
+					_IM = new float[2 * sixy];
+				}
+				float fact = 255;
+				
+				// Byte and Int32 samples are divided by 255; float and double samples are kept as
+				// stored.
+				if (hdr[0] == 200)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = ((float)sr.ReadByte()) / fact;
+					}
+				}
+				if (hdr[0] == 201)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = ((float)sr.ReadInt32()) / fact;
+					}
+				}
+				if (hdr[0] == 202)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = ((float)sr.ReadSingle());
+					}
+				}
+				if (hdr[0] == 203)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = (float)sr.ReadDouble();
+					}
+				}
+				if (hdr[0] == 204)
+				{
+					for (int i = 0; i < 2*sixy; i++)
+					{
+						_IM[i] = (float)sr.ReadDouble();
+					}
+				}
+				if (hdr[0] == 210)
+				{
+					byte[] _R = new byte[sixy];
+					byte[] _G = new byte[sixy];
+					byte[] _B = new byte[sixy];
+					for (int i = 0; i < sixy; i++)
+					{
+						_R[i] = sr.ReadByte();
+					}
+					for (int i = 0; i < sixy; i++)
+					{
+						_G[i] = sr.ReadByte();
+					}
+					for (int i = 0; i < sixy; i++)
+					{
+						_B[i] = sr.ReadByte();
+					}
+					for (int i = 0; i < sixy; i++)
+					{
+						// RGB planes are averaged with integer division, so 255, 255, 254 gives 254.
+						int _m = _R[i] + _G[i] + _B[i];
+						_m /= 3;
+						_IM[i] = ((float)_m) / fact;
+					}
+				}
+				return true;
 			}
-			if (hdr[0] == 201)
-			{
-				for (int i = 0; i < sixy; i++)
-				{
-					_IM[i] = ((float)sr.ReadInt32()) / fact;
-				}
-			}
-			if (hdr[0] == 202)
-			{
-				for (int i = 0; i < sixy; i++)
-				{
-					_IM[i] = ((float)sr.ReadSingle());
-				}
-			}
-			if (hdr[0] == 203)
-			{
-				for (int i = 0; i < sixy; i++)
-				{
-					_IM[i] = (float)sr.ReadDouble();
-				}
-			}
-			if (hdr[0] == 204)
-			{
-				for (int i = 0; i < 2*sixy; i++)
-				{
-					_IM[i] = (float)sr.ReadDouble();
-				}
-			}
-			if (hdr[0] == 210)
-			{
-				byte[] _R = new byte[sixy];
-				byte[] _G = new byte[sixy];
-				byte[] _B = new byte[sixy];
-				for (int i = 0; i < sixy; i++)
-				{
-					_R[i] = sr.ReadByte();
-				}
-				for (int i = 0; i < sixy; i++)
-				{
-					_G[i] = sr.ReadByte();
-				}
-				for (int i = 0; i < sixy; i++)
-				{
-					_B[i] = sr.ReadByte();
-				}
-				for (int i = 0; i < sixy; i++)
-				{
-					// RGB planes are averaged with integer division, so 255, 255, 254 gives 254.
-					int _m = _R[i] + _G[i] + _B[i];
-					_m /= 3;
-					_IM[i] = ((float)_m) / fact;
-				}
-			}
-			return true;
 		}
 
 		public bool LoadFDA3D(string fn, ref float[] _IM, ref int WDaTa, ref int HDaTa, ref int ZData)
 		{
-			BinaryReader sr = new BinaryReader(File.Open(fn, FileMode.Open));
+			using (BinaryReader sr = new BinaryReader(File.Open(fn, FileMode.Open)))
+			{
+				int[] hdr = new int[4];
+				for (int i = 0; i < 4; i++)
+				{
+					hdr[i] = sr.ReadInt32();
+				}
+				WDaTa = hdr[1];
+				HDaTa = hdr[2];
+				ZData = hdr[3];
+				int sixy = WDaTa * HDaTa * ZData;
+				// Only the codes decoded below pass, as in LoadFDA.
+				if ((hdr[0] != 300) && (hdr[0] != 301) && (hdr[0] != 302) && (hdr[0] != 303) && (hdr[0] != 304) && (hdr[0] != 310))
+				{
+					return false;
+				}
+				if (hdr[0] != 304)
+				{
+					_IM = new float[sixy];
+				}
+				else
+				{
+					_IM = new float[2 * sixy];
+				}
+				float fact = 255;
 
-			int[] hdr = new int[4];
-			for (int i = 0; i < 4; i++)
-			{
-				hdr[i] = sr.ReadInt32();
-			}
-			WDaTa = hdr[1];
-			HDaTa = hdr[2];
-			ZData = hdr[3];
-			int sixy = WDaTa * HDaTa * ZData;
-			// Any code of 300 or above passes; an unhandled code such as 305 returns true with an
-			// all-zero buffer.
-			if (hdr[0] < 300)
-			{
-				return false;
-			}
-			if (hdr[0] != 304)
-			{
-				_IM = new float[sixy];
-			}
-			else
-			{
-				_IM = new float[2 * sixy];
-			}
-			float fact = 255;
+				if (hdr[0] == 300)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = ((float)sr.ReadByte()) / fact;
+					}
+				}
+				if (hdr[0] == 301)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = ((float)sr.ReadInt32()) / fact;
+					}
+				}
+				if (hdr[0] == 302)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = ((float)sr.ReadSingle());
+					}
+				}
+				if (hdr[0] == 303)
+				{
+					for (int i = 0; i < sixy; i++)
+					{
+						_IM[i] = (float)sr.ReadDouble();
+					}
+				}
+				if (hdr[0] == 304)
+				{
+					for (int i = 0; i < 2 * sixy; i++)
+					{
+						_IM[i] = (float)sr.ReadDouble();
+					}
+				}
 
-			if (hdr[0] == 300)
-			{
-				for (int i = 0; i < sixy; i++)
+				if (hdr[0] == 310)
 				{
-					_IM[i] = ((float)sr.ReadByte()) / fact;
+					byte[] _R = new byte[sixy];
+					byte[] _G = new byte[sixy];
+					byte[] _B = new byte[sixy];
+					for (int i = 0; i < sixy; i++)
+					{
+						_R[i] = sr.ReadByte();
+					}
+					for (int i = 0; i < sixy; i++)
+					{
+						_G[i] = sr.ReadByte();
+					}
+					for (int i = 0; i < sixy; i++)
+					{
+						_B[i] = sr.ReadByte();
+					}
+					for (int i = 0; i < sixy; i++)
+					{
+						int _m = _R[i] + _G[i] + _B[i];
+						_m /= 3;
+						_IM[i] = ((float)_m) / fact;
+					}
 				}
+				return true;
 			}
-			if (hdr[0] == 301)
-			{
-				for (int i = 0; i < sixy; i++)
-				{
-					_IM[i] = ((float)sr.ReadInt32()) / fact;
-				}
-			}
-			if (hdr[0] == 302)
-			{
-				for (int i = 0; i < sixy; i++)
-				{
-					_IM[i] = ((float)sr.ReadSingle());
-				}
-			}
-			if (hdr[0] == 303)
-			{
-				for (int i = 0; i < sixy; i++)
-				{
-					_IM[i] = (float)sr.ReadDouble();
-				}
-			}
-			if (hdr[0] == 304)
-			{
-				for (int i = 0; i < 2 * sixy; i++)
-				{
-					_IM[i] = (float)sr.ReadDouble();
-				}
-			}
-
-			if (hdr[0] == 310)
-			{
-				byte[] _R = new byte[sixy];
-				byte[] _G = new byte[sixy];
-				byte[] _B = new byte[sixy];
-				for (int i = 0; i < sixy; i++)
-				{
-					_R[i] = sr.ReadByte();
-				}
-				for (int i = 0; i < sixy; i++)
-				{
-					_G[i] = sr.ReadByte();
-				}
-				for (int i = 0; i < sixy; i++)
-				{
-					_B[i] = sr.ReadByte();
-				}
-				for (int i = 0; i < sixy; i++)
-				{
-					int _m = _R[i] + _G[i] + _B[i];
-					_m /= 3;
-					_IM[i] = ((float)_m) / fact;
-				}
-			}
-			return true;
 		}
 
 		private bool FileIsAccessible(string fn)

@@ -89,6 +89,7 @@ namespace ConsoleApp1.Tests
 			float[] prev = new float[1];
 			int w = 0, h = 0;
 			Assert.True(fda.LoadFDA(fnPrev, ref prev, ref w, ref h));
+			File.Open(fnPrev, FileMode.Open, FileAccess.Read, FileShare.None).Close();
 			Assert.Equal(new[] { 80, 64 }, new[] { w, h });
 			for (int i = 0; i < six; i++)
 			{
@@ -153,19 +154,49 @@ namespace ConsoleApp1.Tests
 			}
 		}
 
-		[Fact]
-		public void FastFor512RunsOnePatchPerSlice()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void FastFor512RunsOnePatchPerSlice(bool complex)
 		{
-			float[] x = Samples(512 * 512, 4);
-			fda.SaveF3F(x, 512, 512, 1, Path.Combine(Dir, "in.fda"));
+			float[] x = Samples(512 * 512 * (complex ? 2 : 1), 4);
+			if (complex)
+			{
+				fda.SaveF3CX(x, 512, 512, 1, Path.Combine(Dir, "in.fda"));
+			}
+			else
+			{
+				fda.SaveF3F(x, 512, 512, 1, Path.Combine(Dir, "in.fda"));
+			}
 
-			string output = Run("ONNXmodel", "invert.onnx", "ONNXW", "512", "ONNXH", "512", "FastFor512", "true", "OUTnorm", "true");
+			string cx = complex ? "true" : "false";
+			string output = Run("ONNXmodel", "invert.onnx", "ONNXW", "512", "ONNXH", "512", "FastFor512", "true", "OUTnorm", "true", "INCX", cx, "OUTCX", cx);
 
 			Assert.DoesNotContain("process patch", output);
-			float[] y = LoadOut(302, 512, 512, 1);
+			float[] y = LoadOut(complex ? 304 : 302, 512, 512, 1);
 			for (int i = 0; i < x.Length; i++)
 			{
-				Assert.Equal((1 - x[i]) * 255, y[i], 1e-3);
+				Assert.Equal(complex ? (1 - x[i]) * 2 - 1 : (1 - x[i]) * 255, y[i], 1e-3);
+			}
+		}
+
+		[Fact]
+		public void RealInputWithComplexOutputGetsAZeroImaginaryPlane()
+		{
+			int six = 64 * 64;
+			float[] x = Samples(six * 2, 6);
+			fda.SaveF3F(x, 64, 64, 2, Path.Combine(Dir, "in.fda"));
+
+			Run("ONNXmodel", "invert.onnx", "OUTCX", "true");
+
+			float[] y = LoadOut(304, 64, 64, 2);
+			for (int k = 0; k < 2; k++)
+			{
+				for (int i = 0; i < six; i++)
+				{
+					Assert.Equal(1 - x[k * six + i], y[k * 2 * six + i], 1e-5);
+					Assert.Equal(0, y[k * 2 * six + six + i]);
+				}
 			}
 		}
 
@@ -193,7 +224,10 @@ namespace ConsoleApp1.Tests
 			}
 			float[] im = new float[1];
 			int tx = 0, ty = 0, tz = 0;
-			return fda.LoadFDA3D(fn, ref im, ref tx, ref ty, ref tz) ? im : null;
+			bool loaded = fda.LoadFDA3D(fn, ref im, ref tx, ref ty, ref tz);
+			// The loader has released the file on both the accepted and the refused path.
+			File.Open(fn, FileMode.Open, FileAccess.Read, FileShare.None).Close();
+			return loaded ? im : null;
 		}
 
 		[Fact]
