@@ -25,7 +25,7 @@ namespace ConsoleApp1
 			string fnOUTPREV = parxml.fnOUTPREV;
 			string fnOUT = parxml.fnOUT;
 
-			int lx, ly, lz;
+			int lx, lz;
 			int tx = 0;
 			int ty = 0;
 			int tz = 0;
@@ -95,7 +95,7 @@ namespace ConsoleApp1
 				try
 				{
 					so.ExecutionMode = ExecutionMode.ORT_PARALLEL;
-					so.AppendExecutionProvider_CUDA(0);
+					so.AppendExecutionProvider_CUDA(deviceId);
 					InferenceSession cpuSession = session;
 					session = new InferenceSession(modelFilePath, SessionOptions.MakeSessionOptionWithCudaProvider(deviceId));
 					cpuSession.Dispose();
@@ -122,8 +122,6 @@ namespace ConsoleApp1
 				float[] _inpatch = new float[pSixyInput];
 				float[] _outpatch = new float[pSixyOutput];
 				
-				// Wpatch is computed per slice and not read afterwards.
-				int Wpatch = tx / pw;
 
 				int bcx, bcy;
 				int bdx, bdy;
@@ -352,7 +350,7 @@ namespace ConsoleApp1
 											// The preview divides by the accumulated weight so it
 											// shows the current blended average without changing
 											// the running sums.
-											dt[bcx] = (float)(_imPREV[bcx] * 255);
+											dt[bcx] = _imPREV[bcx] * 255;
 											if (_weight[bcx] > 0)
 												dt[bcx] = dt[bcx] / _weight[bcx];
 										}
@@ -364,13 +362,13 @@ namespace ConsoleApp1
 										float[] dt2 = new float[sixOUT];
 										for (bcx = 0; bcx < six; bcx++)
 										{
-											dt2[bcx] = (float)(_imPREV[bcx]);
+											dt2[bcx] = _imPREV[bcx];
 											if (_weight[bcx] > 0)
 												dt2[bcx] = dt2[bcx] / _weight[bcx];
 										}
 										for (bcx = six; bcx < sixOUT; bcx++)
 										{
-											dt2[bcx] = (float)(_imPREV[bcx]);
+											dt2[bcx] = _imPREV[bcx];
 											if (_weight[bcx - six] > 0)
 												dt2[bcx] = dt2[bcx] / _weight[bcx - six];
 										}
@@ -449,7 +447,7 @@ namespace ConsoleApp1
 						// Complex output is scaled by FactorDyn and shifted down by half of it;
 						// with a factor of 2, values 0..1 map to -1..1.
 						float fact = (float)parxml.FactorDyn;
-						float addm = (float)fact/2;
+						float addm = fact/2;
 						for (lx = 0; lx < sixOUT; lx++)
 						{
 							_imPREV[lx] = _imPREV[lx] * fact-addm;
@@ -493,10 +491,10 @@ namespace ConsoleApp1
 			{
 				for (lx = 0; lx < W; lx++)
 				{
-					test1[0, ly, lx] = (float)IN[ly * W + lx];
+					test1[0, ly, lx] = IN[ly * W + lx];
 				}
 			}
-			List<Microsoft.ML.OnnxRuntime.NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
+			List<NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
 			float[] _output;
 			using (var _results = session.Run(modelInputs))
 			{
@@ -520,17 +518,17 @@ namespace ConsoleApp1
 			{
 				for (lx = 0; lx < W; lx++)
 				{
-					test1[0, ly, lx, 0] = (float)IN[ly * W + lx];
+					test1[0, ly, lx, 0] = IN[ly * W + lx];
 				}
 			}
 			for (ly = 0; ly < H; ly++)
 			{
 				for (lx = 0; lx < W; lx++)
 				{
-					test1[0, ly, lx, 1] = (float)IN[six + ly * W + lx];
+					test1[0, ly, lx, 1] = IN[six + ly * W + lx];
 				}
 			}
-			List<Microsoft.ML.OnnxRuntime.NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
+			List<NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
 			float[] _output;
 			using (var _results = session.Run(modelInputs))
 			{
@@ -627,7 +625,6 @@ namespace ConsoleApp1
 				float inmaxinit = inmax;
 				float inmininit = inmin;
 				int areasize = 0;
-				int areahist = 0;
 				_i = 0;
 				_j = 0;
 				int bval;
