@@ -44,21 +44,21 @@ namespace ZenriNex
 				{
 					for (int i = 0; i < sixy; i++)
 					{
-						_IM[i] = ((float)sr.ReadByte()) / fact;
+						_IM[i] = sr.ReadByte() / fact;
 					}
 				}
 				if (hdr[0] == 201)
 				{
 					for (int i = 0; i < sixy; i++)
 					{
-						_IM[i] = ((float)sr.ReadInt32()) / fact;
+						_IM[i] = sr.ReadInt32() / fact;
 					}
 				}
 				if (hdr[0] == 202)
 				{
 					for (int i = 0; i < sixy; i++)
 					{
-						_IM[i] = ((float)sr.ReadSingle());
+						_IM[i] = sr.ReadSingle();
 					}
 				}
 				if (hdr[0] == 203)
@@ -97,7 +97,7 @@ namespace ZenriNex
 						// RGB planes are averaged with integer division, so 255, 255, 254 gives 254.
 						int _m = _R[i] + _G[i] + _B[i];
 						_m /= 3;
-						_IM[i] = ((float)_m) / fact;
+						_IM[i] = _m / fact;
 					}
 				}
 				return true;
@@ -136,21 +136,21 @@ namespace ZenriNex
 				{
 					for (int i = 0; i < sixy; i++)
 					{
-						_IM[i] = ((float)sr.ReadByte()) / fact;
+						_IM[i] = sr.ReadByte() / fact;
 					}
 				}
 				if (hdr[0] == 301)
 				{
 					for (int i = 0; i < sixy; i++)
 					{
-						_IM[i] = ((float)sr.ReadInt32()) / fact;
+						_IM[i] = sr.ReadInt32() / fact;
 					}
 				}
 				if (hdr[0] == 302)
 				{
 					for (int i = 0; i < sixy; i++)
 					{
-						_IM[i] = ((float)sr.ReadSingle());
+						_IM[i] = sr.ReadSingle();
 					}
 				}
 				if (hdr[0] == 303)
@@ -189,7 +189,7 @@ namespace ZenriNex
 					{
 						int _m = _R[i] + _G[i] + _B[i];
 						_m /= 3;
-						_IM[i] = ((float)_m) / fact;
+						_IM[i] = _m / fact;
 					}
 				}
 				return true;
@@ -283,7 +283,7 @@ namespace ZenriNex
 				int six = 2*_W * _H;
 				for (int i = 0; i < six; i++)
 				{
-					double val = (double)_OUT[i];
+					double val = _OUT[i];
 					sr.Write(val);
 				}
 			}
@@ -312,7 +312,7 @@ namespace ZenriNex
 				int six = 2 * _W * _H * _Z;
 				for (int i = 0; i < six; i++)
 				{
-					double val = (double)_OUT[i];
+					double val = _OUT[i];
 					sr.Write(val);
 				}
 			}
