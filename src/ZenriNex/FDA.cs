@@ -9,7 +9,7 @@ namespace ZenriNex
 	/// </summary>
 	class FDA
 	{
-		public bool LoadFDA(string fn, ref float[] _IM, ref int WDaTa, ref int HDaTa)
+		public bool LoadFDA(string fn, ref float[] _IM, ref int WData, ref int HData)
 		{
 			using (BinaryReader sr = new BinaryReader(File.Open(fn, FileMode.Open)))
 			{
@@ -18,9 +18,9 @@ namespace ZenriNex
 				{
 					hdr[i] = sr.ReadInt32();
 				}
-				WDaTa = hdr[1];
-				HDaTa = hdr[2];
-				int sixy = WDaTa * HDaTa;
+				WData = hdr[1];
+				HData = hdr[2];
+				int sixy = WData * HData;
 				// Unknown codes are rejected after the header is read.
 				if ((hdr[0] != 200) && (hdr[0] != 201) && (hdr[0] != 202) && (hdr[0] != 203) && (hdr[0] != 204) && (hdr[0] != 210))
 				{
@@ -104,7 +104,7 @@ namespace ZenriNex
 			}
 		}
 
-		public bool LoadFDA3D(string fn, ref float[] _IM, ref int WDaTa, ref int HDaTa, ref int ZData)
+		public bool LoadFDA3D(string fn, ref float[] _IM, ref int WData, ref int HData, ref int ZData)
 		{
 			using (BinaryReader sr = new BinaryReader(File.Open(fn, FileMode.Open)))
 			{
@@ -113,10 +113,10 @@ namespace ZenriNex
 				{
 					hdr[i] = sr.ReadInt32();
 				}
-				WDaTa = hdr[1];
-				HDaTa = hdr[2];
+				WData = hdr[1];
+				HData = hdr[2];
 				ZData = hdr[3];
-				int sixy = WDaTa * HDaTa * ZData;
+				int sixy = WData * HData * ZData;
 				// Only the codes decoded below pass, as in LoadFDA.
 				if ((hdr[0] != 300) && (hdr[0] != 301) && (hdr[0] != 302) && (hdr[0] != 303) && (hdr[0] != 304) && (hdr[0] != 310))
 				{
