@@ -132,11 +132,11 @@ namespace ConsoleApp1
 				nmbrPasses = parxml.PatchModeStratifiedNb;
 				if (patchMode == "Stratified")
 				{
-					int bmin;
-					int bmax;
-					int bposition, nb;
+					int bsx;
+					int bsy;
+					int bpass, nb;
 					int k = 0;
-					int sampleweight=0;
+					int samplewidth=0;
 					int sampleheight=0;
 					Random rshuff = new Random();
 
@@ -162,10 +162,10 @@ namespace ConsoleApp1
 							// which keeps coverage stratified while varying seams from run to run;
 							// Next(n) needs pw and ph of at least 3, or pw / 3 is zero and Next(0)
 							// always returns 0.
-							sampleweight = rshuff.Next(pw/3);
+							samplewidth = rshuff.Next(pw/3);
 							sampleheight = rshuff.Next(ph / 3);
 							asamplestratifiedy[k] = bdy + sampleheight;
-							asamplestratifiedx[k] = bdx + sampleweight;
+							asamplestratifiedx[k] = bdx + samplewidth;
 							k++;
 						}
 					}
@@ -209,7 +209,7 @@ namespace ConsoleApp1
 
 					// Each pass reuses the same anchors and adds to the same weight and sum, so
 					// extra passes only add repeated samples.
-					for (bposition = 0; bposition < nmbrPasses; bposition++)
+					for (bpass = 0; bpass < nmbrPasses; bpass++)
 					{
 						int pp = 0;
 						for (nb = 0; nb < samplestratified; nb++) //loop on each patch of uniform sampling
@@ -222,33 +222,33 @@ namespace ConsoleApp1
 								// Rows outside the slice are mirrored back in; -3 maps to 3 and ty
 								// maps to ty - 1. One reflection only, so an anchor more than one
 								// slice width beyond an edge would still index out of range.
-								bmax = bcy + bay;
-								if (bmax >= ty)
+								bsy = bcy + bay;
+								if (bsy >= ty)
                                 {
-									bmax = 2 * ty - bmax - 1;
+									bsy = 2 * ty - bsy - 1;
 								}
-								if (bmax < 0)
+								if (bsy < 0)
 								{
-									bmax = -bmax;
+									bsy = -bsy;
 								}
 
 								for (bcx = 0; bcx < (pw); bcx++)                                          //loop on each column of 2D data patch
 								{
 									// Columns use the same single mirror reflection as rows.
-									bmin = bcx + bax;
-									if (bmin >= tx)
+									bsx = bcx + bax;
+									if (bsx >= tx)
 									{
-										bmin = 2 * tx - bmin -1;
+										bsx = 2 * tx - bsx -1;
 									}
-									if (bmin < 0)
+									if (bsx < 0)
 									{
-										bmin = -bmin;
+										bsx = -bsx;
 									}
 
-									_inpatch[bcy * (pw) + bcx] = _in[bmax * tx + bmin];      //copying input to inpatch2D
+									_inpatch[bcy * (pw) + bcx] = _in[bsy * tx + bsx];      //copying input to inpatch2D
 									if (parxml.INCX)
                                     {
-										_inpatch[pSixy + bcy * (pw) + bcx] = _in[six + bmax * tx + bmin];      //copying input to inpatch2D
+										_inpatch[pSixy + bcy * (pw) + bcx] = _in[six + bsy * tx + bsx];      //copying input to inpatch2D
 									}
 								}
 							}
@@ -299,30 +299,30 @@ namespace ConsoleApp1
 								{
 									for (bcx = (pw) / 6; bcx < (pw) - (pw) / 6; bcx++)
 									{
-										bmax = bcy + bay;
-										bmin = bcx + bax;
+										bsy = bcy + bay;
+										bsx = bcx + bax;
 										// Mirrored pixels outside the slice are sampled as input
 										// but never written back.
-										if (bmin >= 0 && bmax >= 0 && bmin < tx && bmax < ty)
+										if (bsx >= 0 && bsy >= 0 && bsx < tx && bsy < ty)
 										{
-											if (_weight[bmax * tx + bmin] < 0)
+											if (_weight[bsy * tx + bsx] < 0)
 											{
-												_imPREV[bmax * tx + bmin] = _mask[bcy * (pw) + bcx] * _outpatch[bcy * (pw) + bcx];
+												_imPREV[bsy * tx + bsx] = _mask[bcy * (pw) + bcx] * _outpatch[bcy * (pw) + bcx];
 												if (parxml.OUTCX)
                                                 {
-													_imPREV[six + bmax * tx + bmin] = _mask[bcy * (pw) + bcx] * _outpatch[pSixy + bcy * (pw) + bcx];
+													_imPREV[six + bsy * tx + bsx] = _mask[bcy * (pw) + bcx] * _outpatch[pSixy + bcy * (pw) + bcx];
 												}
-												_weight[bmax * tx + bmin] = _mask[bcy * (pw) + bcx];
+												_weight[bsy * tx + bsx] = _mask[bcy * (pw) + bcx];
 											}
 											else
 											{
-												_imPREV[bmax * tx + bmin] = _imPREV[bmax * tx + bmin] + _mask[bcy * (pw) + bcx] * _outpatch[bcy * (pw) + bcx];
+												_imPREV[bsy * tx + bsx] = _imPREV[bsy * tx + bsx] + _mask[bcy * (pw) + bcx] * _outpatch[bcy * (pw) + bcx];
 												if (parxml.OUTCX)
                                                 {
-													_imPREV[six + bmax * tx + bmin] = _imPREV[six + bmax * tx + bmin] + _mask[bcy * (pw) + bcx] * _outpatch[pSixy + bcy * (pw) + bcx];
+													_imPREV[six + bsy * tx + bsx] = _imPREV[six + bsy * tx + bsx] + _mask[bcy * (pw) + bcx] * _outpatch[pSixy + bcy * (pw) + bcx];
 												}
 
-												_weight[bmax * tx + bmin] = _weight[bmax * tx + bmin] + _mask[bcy * (pw) + bcx];
+												_weight[bsy * tx + bsx] = _weight[bsy * tx + bsx] + _mask[bcy * (pw) + bcx];
 											}
 										}
 									}
@@ -334,12 +334,12 @@ namespace ConsoleApp1
 							// prints every fourth patch.
 							if (pp == 0)
 							{
-								Console.WriteLine("Plane"+ lz.ToString() + " of " + tz.ToString() + " Pass " + bposition.ToString() + " of " + nmbrPasses.ToString());
+								Console.WriteLine("Plane"+ lz.ToString() + " of " + tz.ToString() + " Pass " + bpass.ToString() + " of " + nmbrPasses.ToString());
 							}
 							pp++;
 							if ((pp % 4) == 0)        //progress
 							{
-								Console.WriteLine("Plane" + lz.ToString() + " of " + tz.ToString() + " Pass " + bposition.ToString() + " of " + nmbrPasses.ToString() + " process patch " + pp.ToString() + " of " + samplestratified.ToString() );
+								Console.WriteLine("Plane" + lz.ToString() + " of " + tz.ToString() + " Pass " + bpass.ToString() + " of " + nmbrPasses.ToString() + " process patch " + pp.ToString() + " of " + samplestratified.ToString() );
 								if (parxml.ShowPreview)
 								{
 									if (!parxml.OUTCX)
@@ -486,15 +486,15 @@ namespace ConsoleApp1
 		{
 			int six = W * H;
 			int lx, ly, lz;
-			Tensor<float> test1 = new DenseTensor<float>(new[] { 1, W, H, 1 });
+			Tensor<float> inputTensor = new DenseTensor<float>(new[] { 1, W, H, 1 });
 			for (ly = 0; ly < H; ly++)
 			{
 				for (lx = 0; lx < W; lx++)
 				{
-					test1[0, ly, lx] = IN[ly * W + lx];
+					inputTensor[0, ly, lx] = IN[ly * W + lx];
 				}
 			}
-			List<NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
+			List<NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, inputTensor) };
 			float[] _output;
 			using (var _results = session.Run(modelInputs))
 			{
@@ -513,22 +513,22 @@ namespace ConsoleApp1
 			// The batch dimension is 2 while only index 0 is filled, so the second batch entry is
 			// zeros. Output channels arrive interleaved as real, imaginary and are split into two
 			// planes.
-			Tensor<float> test1 = new DenseTensor<float>(new[] { 2, W, H, 2 });
+			Tensor<float> inputTensor = new DenseTensor<float>(new[] { 2, W, H, 2 });
 			for (ly = 0; ly < H; ly++)
 			{
 				for (lx = 0; lx < W; lx++)
 				{
-					test1[0, ly, lx, 0] = IN[ly * W + lx];
+					inputTensor[0, ly, lx, 0] = IN[ly * W + lx];
 				}
 			}
 			for (ly = 0; ly < H; ly++)
 			{
 				for (lx = 0; lx < W; lx++)
 				{
-					test1[0, ly, lx, 1] = IN[six + ly * W + lx];
+					inputTensor[0, ly, lx, 1] = IN[six + ly * W + lx];
 				}
 			}
-			List<NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, test1) };
+			List<NamedOnnxValue> modelInputs = new List<NamedOnnxValue>() { NamedOnnxValue.CreateFromTensor(nameLayer1, inputTensor) };
 			float[] _output;
 			using (var _results = session.Run(modelInputs))
 			{
