@@ -127,9 +127,9 @@ namespace GalriTec
             string val = "";
             try
             {
-                XmlAttributeCollection const_col = elem.Attributes;
-                if (const_col[AttributeName] != null)
-                    val = const_col[AttributeName].Value.ToString();
+                XmlAttributeCollection attributes = elem.Attributes;
+                if (attributes[AttributeName] != null)
+                    val = attributes[AttributeName].Value;
             }
             catch (Exception) { };
             return val;
