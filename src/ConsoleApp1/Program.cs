@@ -122,7 +122,6 @@ namespace ConsoleApp1
 				float[] _inpatch = new float[pSixyInput];
 				float[] _outpatch = new float[pSixyOutput];
 				
-
 				int bcx, bcy;
 				int bdx, bdy;
 				int bax, bay;
